@@ -9,11 +9,11 @@ public static class GlobalTouchHook
 {
     public static List<TouchData> ActiveTouches = new();
 
-    private static System.Collections.Generic.HashSet<ulong> _hookedSpriteIds = new();
-    private static readonly System.Collections.Generic.HashSet<ulong> _blockedRootIds = new();
+    private static HashSet<ulong> _hookedSpriteIds = new();
+    private static readonly HashSet<ulong> _blockedRootIds = new();
     
     // 각 대상 SpineSprite 렌더링이 종료될 때까지의 시간 누적 추적기 (Echo 복사 방지)
-    private static System.Collections.Generic.Dictionary<ulong, ulong> _spriteBlockUntilMsec = new();
+    private static Dictionary<ulong, ulong> _spriteBlockUntilMsec = new();
 
     private const float IntroDurationSeconds = 2.0f; // 인트로 재생 + 여유 시간
 
